@@ -4,8 +4,6 @@ using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Microsoft.UI.Dispatching;
-using PeldaRel.Models;
-using PeldaRel.Utilities;
 
 namespace PeldaRel.Services;
 

@@ -1,4 +1,3 @@
-using PeldaRel.Models;
 using PeldaRel.Services;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
@@ -18,7 +17,6 @@ using Windows.Storage.Pickers;
 using Windows.UI.ViewManagement;
 using Windows.UI.WindowManagement;
 using WinRT.Interop;
-using static PeldaRel.Services.SystemProxyManager;
 using TextBox = Microsoft.UI.Xaml.Controls.TextBox;
 using Timer = System.Timers.Timer;
 

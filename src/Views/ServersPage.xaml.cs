@@ -66,7 +66,7 @@ namespace PeldaRel.Views
             var generation = _refresh.Begin();
             var candidate = new List<VpnServer>();
             var previousCount = _allServers.Count;
-            _apiClient.Diagnostics.Record(DiagnosticCode.LIST_REFRESH_START, operation: DiagnosticOperation.locations, session: diagnosticSession, previous: previousCount);
+            _apiClient.Diagnostics.Record(DiagnosticCode.LIST_REFRESH, operation: DiagnosticOperation.locations, token: diagnosticSession, previousCount: previousCount);
             LoadingStackPanel.Visibility = Visibility.Visible;
             EmptyStackPanel.Visibility = Visibility.Collapsed;
             // The existing list stays visible while loading if the cache already filled it, so the
@@ -135,7 +135,7 @@ namespace PeldaRel.Views
                 }))
                     return;
 
-                _apiClient.Diagnostics.Record(DiagnosticCode.LIST_REFRESH_DONE, operation: DiagnosticOperation.locations, session: diagnosticSession, count: _allServers.Count, previous: previousCount);
+                _apiClient.Diagnostics.Record(DiagnosticCode.LIST_APPLIED, operation: DiagnosticOperation.locations, token: diagnosticSession, count: _allServers.Count, previousCount: previousCount);
 
                 // Reconcile the saved selection against the fresh list; if the
                 // server was renamed/removed, fall back to the only one left in its location.
@@ -155,7 +155,7 @@ namespace PeldaRel.Views
                 // On failure the previous list stays in place, whether cached or from an earlier
                 // refresh, so a failed refresh only records a diagnostic. API network categories
                 // are checked first, then an empty result, then HTTP status errors.
-                _apiClient.Diagnostics.Record(DiagnosticCode.LIST_FAILED, operation: DiagnosticOperation.locations, session: diagnosticSession, count: _allServers.Count, previous: previousCount, failure: ex switch
+                _apiClient.Diagnostics.Record(DiagnosticCode.LIST_FAILED, operation: DiagnosticOperation.locations, token: diagnosticSession, count: _allServers.Count, previousCount: previousCount, failure: ex switch
                 {
                     {} when DiagnosticFailure.Api(ex) == DiagnosticCode.API_DNS => DiagnosticListFailure.DNS,
                     {} when DiagnosticFailure.Api(ex) == DiagnosticCode.API_CONNECT => DiagnosticListFailure.CONNECT,
