@@ -16,6 +16,8 @@ if [ ${#missing[@]} -gt 0 ]; then
 fi
 
 dotnet build src/PeldaRel.csproj -c Release -v q -nologo
+# The stand-in VPN cores, into the app's Core folder.
+stubs/install-cores.sh
 
 if [ -z "${DISPLAY:-}" ]; then
   export DISPLAY=:99

@@ -14,6 +14,8 @@ cp "$build"/Cores.dll "$build"/Cores.runtimeconfig.json "$build"/Cores.deps.json
 # Each name is a copy of the program's launcher, which loads Cores.dll beside it; the program
 # reads the name it was started under.
 for name in sing-box xray naive olcrtc awgproxy tt_config trusttunnel_client; do
+    # Removed first, so a copy still running from an earlier session does not block the copy.
+    rm -f "$dest/$name.exe"
     cp "$build/Cores" "$dest/$name.exe"
     chmod +x "$dest/$name.exe"
 done
