@@ -226,4 +226,28 @@ public sealed class VpnManagerTests : IClassFixture<CoresFixture>, IAsyncLifetim
         Assert.True(await Until(() => _vpn.State == ConnectionState.Disconnected));
         Assert.Equal(DiagnosticComponent.HELPER, (await Event(e => e.recovery_reason == "CORE_EXITED"))?.component);
     }
+
+    [Fact]
+    public async Task Socks5_link_goes_straight_to_its_server()
+    {
+        // The server is a stand-in SOCKS5 port outside the Core folder's helpers.
+        var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        var config = Path.Combine(_fixture.Root, "socks-server.json");
+        File.WriteAllText(config, $"{{\"listen\":\"socks://127.0.0.1:{port}\",\"proxy\":\"https://socks.example\"}}");
+        using var server = Process.Start(new ProcessStartInfo(Path.Combine(CoreDir, "naive.exe"), config) { RedirectStandardOutput = true });
+        try
+        {
+            await Until(() => { try { using var c = new System.Net.Sockets.TcpClient("127.0.0.1", port); return true; } catch { return false; } });
+            Assert.True(await _vpn.ConnectAsync(SubParser.ParseUri($"socks5://user:pass@127.0.0.1:{port}#Germany"), false, "ProxySelected", new(), false));
+            var proxy = Config().GetProperty("outbounds")[0];
+            Assert.Equal(port, proxy.GetProperty("server_port").GetInt32());
+            Assert.Equal("user", proxy.GetProperty("username").GetString());
+            Assert.Equal(HttpStatusCode.NoContent, await ThroughTunnel(_fixture.Url));
+            Assert.DoesNotContain(Cores("naive.exe"), p => p.Id != server.Id);
+        }
+        finally { server.Kill(); }
+    }
 }
