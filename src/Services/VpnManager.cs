@@ -63,7 +63,7 @@ namespace PeldaRel.Services
             public readonly CancellationTokenSource Cancel = new();
             public VpnServer Server;
             public Process Core, Helper;
-            public bool Ready;
+            public bool Ready, ExitReported;
             // Each connection starts its own probe log, so its first result is always recorded.
             public readonly ProbeLogThrottle ProbeLog = new();
         }
@@ -274,7 +274,12 @@ namespace PeldaRel.Services
 
         private void OnExited(Session session)
         {
-            lock (_gate) if (_session != session || !session.Ready) return;
+            lock (_gate)
+            {
+                // Reported once, whether the exit event or the check after Ready sees it first.
+                if (_session != session || !session.Ready || session.ExitReported) return;
+                session.ExitReported = true;
+            }
             var failure = ProcessFailure.Capture(session.Core, session.Helper);
             if (failure == null) return;
             Log($"Ядро {(failure.Component == DiagnosticComponent.HELPER ? "помощника" : "sing-box")} завершилось (код {failure.ExitCode?.ToString() ?? "?"}), отключение.");
