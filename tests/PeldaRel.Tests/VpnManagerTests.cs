@@ -63,6 +63,7 @@ public sealed class VpnManagerTests : IClassFixture<CoresFixture>, IAsyncLifetim
     {
         _fixture = fixture;
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", fixture.Root);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(fixture.Root, "config"));
         Environment.SetEnvironmentVariable("FENTETO_PROBE_URL", fixture.Url + "probe");
         Environment.SetEnvironmentVariable("FENTETO_API_URL", "http://127.0.0.1:9");
         // A signed-in account whose diagnostics queue is enabled, so the events land in its file.
