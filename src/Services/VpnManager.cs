@@ -366,7 +366,6 @@ namespace PeldaRel.Services
         private async Task<(object Proxy, object Bypass)> StartHelperAsync(Session session, string folder, CancellationToken token)
         {
             var server = session.Server;
-            string Redacted(string line) => LogRedactor.Redact(line);
             switch (server.Protocol)
             {
                 case "Vless":
@@ -382,7 +381,7 @@ namespace PeldaRel.Services
                 {
                     var addresses = await AddressesAsync(server.Host, token);
                     File.WriteAllText(Path.Combine(folder, "xray_config.json"), CdnXrayConfig.Build(server, addresses[0]));
-                    Start(session, "xray.exe", new[] { "run", "-c", "xray_config.json" }, line => "[xray] " + Redacted(line), true);
+                    Start(session, "xray.exe", new[] { "run", "-c", "xray_config.json" }, line => "[xray] " + LogRedactor.Redact(line), true);
                     await WaitForSocksAsync(session.Helper, "xray", CdnXrayConfig.SocksPort, token);
                     return (Socks(CdnXrayConfig.SocksPort), new { ip_cidr = addresses.Select(a => a + (a.Contains(':') ? "/128" : "/32")).ToArray(), outbound = "direct-out" });
                 }
@@ -403,7 +402,7 @@ namespace PeldaRel.Services
                     var scheme = server.RawUri.StartsWith("naive+http://", StringComparison.OrdinalIgnoreCase) ? "http" : "https";
                     var proxy = $"{scheme}://{Uri.EscapeDataString(server.Uuid)}:{Uri.EscapeDataString(server.Password)}@{server.Host}:{server.Port}";
                     File.WriteAllText(Path.Combine(folder, "naive.json"), JsonSerializer.Serialize(new { listen = $"socks://127.0.0.1:{NaivePort}", proxy }));
-                    Start(session, "naive.exe", new[] { "naive.json" }, line => "[naive] " + Redacted(line), true);
+                    Start(session, "naive.exe", new[] { "naive.json" }, line => "[naive] " + LogRedactor.Redact(line), true);
                     await WaitForSocksAsync(session.Helper, "naive", NaivePort, token);
                     return (Socks(NaivePort), rule);
                 }
@@ -412,7 +411,7 @@ namespace PeldaRel.Services
                     return (Socks(TrustTunnelPort), rule);
                 case "AmneziaWG":
                     File.WriteAllText(Path.Combine(folder, "wireproxy.conf"), AmneziaWgConfig(server, bypass[0]));
-                    Start(session, "awgproxy.exe", new[] { "-c", "wireproxy.conf" }, line => "[awgproxy] " + Redacted(line), true);
+                    Start(session, "awgproxy.exe", new[] { "-c", "wireproxy.conf" }, line => "[awgproxy] " + LogRedactor.Redact(line), true);
                     await WaitForSocksAsync(session.Helper, "awgproxy", AmneziaWgPort, token);
                     return (Socks(AmneziaWgPort), rule);
                 default:
