@@ -1,5 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Threading.Tasks;
+using H.NotifyIcon.Core;
+using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using PeldaRel.Services;
@@ -25,15 +30,95 @@ namespace PeldaRel
         };
 
         private bool _navigationLocked;
+        private bool _firstActivation = true;
+        private bool _quitting;
+        private TrayIconWithContextMenu _trayIcon;
+
+        [DllImport("user32.dll", EntryPoint = "LoadImageW", CharSet = CharSet.Unicode)]
+        private static extern IntPtr LoadImage(IntPtr instance, string name, uint type, int width, int height, uint load);
 
         public MainWindow()
         {
             InitializeComponent();
+            CreateTrayIcon();
+            Activated += MainWindow_Activated;
+            AppWindow.Closing += AppWindow_Closing;
 
             if (((App)Application.Current).ApiClient.IsAuthenticated)
                 ShowPages();
             else
                 ShowLogin();
+        }
+
+        /// <summary>
+        /// The first activation marks the window for a second launch to find and applies
+        /// "start minimized".
+        /// </summary>
+        private void MainWindow_Activated(object sender, WindowActivatedEventArgs args)
+        {
+            if (!_firstActivation) return;
+            _firstActivation = false;
+            if (OperatingSystem.IsWindows())
+                MainWindowActivation.Register(WinRT.Interop.WindowNative.GetWindowHandle(this));
+
+            var app = (App)Application.Current;
+            if (!app.StartMinimized) return;
+            if (_trayIcon != null && app.MinimizeToTray)
+                AppWindow.Hide();
+            else if (AppWindow.Presenter is OverlappedPresenter presenter)
+                presenter.Minimize();
+        }
+
+        /// <summary>
+        /// The tray icon exists on Windows only; elsewhere closing the window quits.
+        /// </summary>
+        private void CreateTrayIcon()
+        {
+            if (!OperatingSystem.IsWindows()) return;
+            try
+            {
+                var tray = new TrayIconWithContextMenu
+                {
+                    Icon = LoadImage(IntPtr.Zero, Path.Combine(AppContext.BaseDirectory, "Assets", "TrayIcon.ico"), 1, 0, 0, 0x10 | 0x40),
+                    ToolTip = "FenteTo"
+                };
+                tray.ContextMenu = new PopupMenu();
+                tray.ContextMenu.Items.Add(new PopupMenuItem("Выход", (_, _) => DispatcherQueue.TryEnqueue(() => _ = QuitAsync())));
+                tray.MessageWindow.MouseEventReceived += (_, e) =>
+                {
+                    if (e.MouseEvent == MouseEvent.IconLeftMouseUp)
+                        DispatcherQueue.TryEnqueue(() => { AppWindow.Show(); Activate(); });
+                };
+                tray.Create();
+                _trayIcon = tray;
+            }
+            catch
+            {
+                _trayIcon = null;
+            }
+        }
+
+        private async void AppWindow_Closing(AppWindow sender, AppWindowClosingEventArgs args)
+        {
+            if (_quitting) return;
+            args.Cancel = true;
+            if (_trayIcon != null && ((App)Application.Current).MinimizeToTray)
+            {
+                sender.Hide();
+                return;
+            }
+            await QuitAsync();
+        }
+
+        /// <summary>
+        /// A live tunnel is taken down before the app exits, so no core outlives it.
+        /// </summary>
+        private async Task QuitAsync()
+        {
+            _quitting = true;
+            try { await VpnManager.Instance.DisconnectAsync(); } catch { }
+            _trayIcon?.Dispose();
+            Application.Current.Exit();
         }
 
         private void ShowLogin()

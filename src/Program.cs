@@ -1,4 +1,6 @@
 using System;
+using System.Diagnostics;
+using PeldaRel.Services;
 using Uno.UI.Hosting;
 
 namespace PeldaRel
@@ -11,6 +13,16 @@ namespace PeldaRel
         [STAThread]
         public static void Main(string[] args)
         {
+            // One running copy: a second launch brings the first one's window forward and ends.
+            if (OperatingSystem.IsWindows())
+            {
+                using var current = Process.GetCurrentProcess();
+                foreach (var other in Process.GetProcessesByName(current.ProcessName))
+                {
+                    if (other.Id != current.Id && MainWindowActivation.TryActivate(other.Id)) return;
+                }
+            }
+
             var host = UnoPlatformHostBuilder.Create()
                 .App(() => new App())
                 .UseX11()
