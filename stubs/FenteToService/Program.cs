@@ -1,6 +1,6 @@
 // Stand-in for the FenteTo service: the API contract of DESIGN.md, kept in memory, on 127.0.0.1.
-// Arguments: --port N --servers FILE [--admin NAME:PASSWORD] [--update-version X.Y.Z
-// --update-mandatory true --update-changelog TEXT --update-file PATH].
+// Arguments: --port N [--servers FILE, by default servers.txt beside it] [--admin NAME:PASSWORD]
+// [--update-version X.Y.Z --update-mandatory true --update-changelog TEXT --update-file PATH].
 // Emailed codes, the messenger bot's codes, reports and payments are printed to the console.
 // Stand-in-only calls (the test or the person trying the app plays the bot and the payment
 // provider): POST /stub/telegram/confirm {token,username}, POST /stub/payments/{id}/paid,
@@ -103,6 +103,7 @@ app.MapPost("/api/auth/telegram/session", () =>
 {
     var s = new BotSession { Token = Hex(16), Created = DateTime.UtcNow };
     lock (gate) botSessions[s.Token] = s;
+    Console.WriteLine($"[bot] session {s.Token} waits for /stub/telegram/confirm");
     return Results.Json(new { token = s.Token, bot_username = "fenteto_standin_bot" });
 });
 app.MapGet("/api/auth/telegram/session/{token}", (string token) =>
