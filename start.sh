@@ -15,6 +15,9 @@ if [ ${#missing[@]} -gt 0 ]; then
   DEBIAN_FRONTEND=noninteractive $sudo apt-get install -y -qq "${missing[@]}"
 fi
 
+# The app data folder must exist, or .NET reports no local application data folder.
+mkdir -p "${XDG_DATA_HOME:-$HOME/.local/share}"
+
 dotnet build src/PeldaRel.csproj -c Release -v q -nologo
 
 if [ -z "${DISPLAY:-}" ]; then
