@@ -159,7 +159,7 @@ public sealed class VpnManagerTests : IClassFixture<CoresFixture>, IAsyncLifetim
     [Fact]
     public async Task Missing_core_fails_the_connect()
     {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(_fixture.Root, "empty"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(_fixture.Root, "empty")).FullName);
         Assert.False(await _vpn.ConnectAsync(Vless(), false, "ProxySelected", new(), false));
         Assert.Equal(ConnectionState.Disconnected, _vpn.State);
         lock (VpnManager.CoreLogs) Assert.Contains(VpnManager.CoreLogs, l => l.Contains("sing-box.exe не найдено"));
