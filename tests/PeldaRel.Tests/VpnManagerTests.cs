@@ -120,7 +120,7 @@ public sealed class VpnManagerTests : IClassFixture<CoresFixture>, IAsyncLifetim
     [Theory]
     [InlineData("vless://2b6f0c3e-0d4a-4c5e-9f1e-1a2b3c4d5e6f@127.0.0.1:443?security=reality&sni=www.example.com&pbk=PUBKEY&sid=ab12&type=grpc&serviceName=svc#Germany", "vless", "PUBKEY")]
     [InlineData("hysteria2://secret@127.0.0.1:8443?sni=hy.example&obfs=salamander&obfs-password=obfspass#Finland", "hysteria2", "obfspass")]
-    public async Task Connects_through_sing_box_and_measures_the_tunnel(string link, string type, string linkValue)
+    public async Task ConnectsThroughSingBoxAndMeasuresTheTunnel(string link, string type, string linkValue)
     {
         Assert.True(await _vpn.ConnectAsync(SubParser.ParseUri(link), false, "ProxySelected", new(), true));
         Assert.Equal(new[] { ConnectionState.Connecting, ConnectionState.Connected }, _states);
@@ -137,7 +137,7 @@ public sealed class VpnManagerTests : IClassFixture<CoresFixture>, IAsyncLifetim
     }
 
     [Fact]
-    public async Task Config_carries_split_ru_and_dns_rules_and_disconnect_stops_the_core()
+    public async Task ConfigCarriesSplitRuAndDnsRulesAndDisconnectStopsTheCore()
     {
         DnsFilterCache.Write(_token, new DnsFilterPolicy { Enabled = true, DohUrl = DnsFilterPolicy.Endpoint });
         Assert.True(await _vpn.ConnectAsync(Vless(), true, "BypassSelected", new() { "chrome.exe" }, true));
@@ -157,7 +157,7 @@ public sealed class VpnManagerTests : IClassFixture<CoresFixture>, IAsyncLifetim
     }
 
     [Fact]
-    public async Task Missing_core_fails_the_connect()
+    public async Task MissingCoreFailsTheConnect()
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(_fixture.Root, "empty")).FullName);
         Assert.False(await _vpn.ConnectAsync(Vless(), false, "ProxySelected", new(), false));
@@ -167,7 +167,7 @@ public sealed class VpnManagerTests : IClassFixture<CoresFixture>, IAsyncLifetim
     }
 
     [Fact]
-    public async Task Killed_core_disconnects_and_reports_its_exit()
+    public async Task KilledCoreDisconnectsAndReportsItsExit()
     {
         Assert.True(await _vpn.ConnectAsync(Vless(), false, "ProxySelected", new(), false));
         Cores("sing-box.exe").ForEach(p => p.Kill());
@@ -176,7 +176,7 @@ public sealed class VpnManagerTests : IClassFixture<CoresFixture>, IAsyncLifetim
     }
 
     [Fact]
-    public async Task Disconnect_during_connect_cancels_it()
+    public async Task DisconnectDuringConnectCancelsIt()
     {
         var connect = _vpn.ConnectAsync(Vless(), false, "ProxySelected", new(), false);
         Assert.Equal(ConnectionState.Connecting, _vpn.State);
@@ -212,7 +212,7 @@ public sealed class VpnManagerTests : IClassFixture<CoresFixture>, IAsyncLifetim
     [InlineData("naive+https://user:pass@127.0.0.1:443#Germany", "naive.exe", "naive.json", "https://user:pass@127.0.0.1:443")]
     [InlineData("tt", "trusttunnel_client.exe", "trusttunnel.toml", "custom_sni = \"tt-sni.example\"")]
     [InlineData("awg", "awgproxy.exe", "wireproxy.conf", "PrivateKey = PRIVKEY")]
-    public async Task Helper_protocol_connects_through_its_helper(string link, string helper, string file, string linkValue)
+    public async Task HelperProtocolConnectsThroughItsHelper(string link, string helper, string file, string linkValue)
     {
         var server = SubParser.ParseUri(link switch { "tt" => TrustTunnelLink(), "awg" => AmneziaWgLink(), _ => link });
         Assert.True(await _vpn.ConnectAsync(server, false, "ProxySelected", new(), false));
@@ -229,7 +229,7 @@ public sealed class VpnManagerTests : IClassFixture<CoresFixture>, IAsyncLifetim
     }
 
     [Fact]
-    public async Task Socks5_link_goes_straight_to_its_server()
+    public async Task Socks5LinkGoesStraightToItsServer()
     {
         // The server is a stand-in SOCKS5 port outside the Core folder's helpers.
         var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
