@@ -149,11 +149,16 @@ namespace PeldaRel
         }
 
         /// <summary>
-        /// Opens Settings with the update result as its navigation parameter.
+        /// Opens Settings with the update result as its navigation parameter; before sign-in it
+        /// takes the sign-in page's place, so the other pages stay closed.
         /// </summary>
         public void NavigateToSettingsPage(UpdateCheckResult result)
         {
-            if (NavView.Visibility != Visibility.Visible) ShowPages();
+            if (NavView.Visibility != Visibility.Visible)
+            {
+                LoginFrame.Navigate(typeof(SettingsPage), result);
+                return;
+            }
             _navigationLocked = true;
             NavView.SelectedItem = SettingsItem;
             _navigationLocked = false;
