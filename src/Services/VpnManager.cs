@@ -377,14 +377,6 @@ namespace PeldaRel.Services
                         obfs = server.Obfs == "salamander" ? new { type = "salamander", password = server.ObfsPassword } : null,
                         tls = new { enabled = true, server_name = string.IsNullOrEmpty(server.Sni) ? server.Host : server.Sni, insecure = server.Insecure }
                     }, null);
-                case "CDN":
-                {
-                    var addresses = await AddressesAsync(server.Host, token);
-                    File.WriteAllText(Path.Combine(folder, "xray_config.json"), CdnXrayConfig.Build(server, addresses[0]));
-                    Start(session, "xray.exe", new[] { "run", "-c", "xray_config.json" }, line => "[xray] " + LogRedactor.Redact(line), true);
-                    await WaitForSocksAsync(session.Helper, "xray", CdnXrayConfig.SocksPort, token);
-                    return (Socks(CdnXrayConfig.SocksPort), new { ip_cidr = addresses.Select(a => a + (a.Contains(':') ? "/128" : "/32")).ToArray(), outbound = "direct-out" });
-                }
                 case "OlcRtc":
                     File.WriteAllText(Path.Combine(folder, "olcrtc.json"), OlcRtcConfig.Build(server));
                     Start(session, "olcrtc.exe", new[] { "-c", "olcrtc.json" }, OlcRtcConfig.SafeLog, true);
@@ -395,6 +387,11 @@ namespace PeldaRel.Services
             var rule = new { ip_cidr = bypass.Select(a => a + (a.Contains(':') ? "/128" : "/32")).ToArray(), outbound = "direct-out" };
             switch (server.Protocol)
             {
+                case "CDN":
+                    File.WriteAllText(Path.Combine(folder, "xray_config.json"), CdnXrayConfig.Build(server, bypass[0]));
+                    Start(session, "xray.exe", new[] { "run", "-c", "xray_config.json" }, line => "[xray] " + LogRedactor.Redact(line), true);
+                    await WaitForSocksAsync(session.Helper, "xray", CdnXrayConfig.SocksPort, token);
+                    return (Socks(CdnXrayConfig.SocksPort), rule);
                 case "NaiveProxy" when server.RawUri.StartsWith("socks5://", StringComparison.OrdinalIgnoreCase):
                     return (new { type = "socks", tag = "proxy", server = server.Host, server_port = server.Port, version = "5", username = server.Uuid, password = server.Password }, rule);
                 case "NaiveProxy":
