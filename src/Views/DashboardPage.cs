@@ -18,7 +18,7 @@ namespace PeldaRel.Views
         private readonly FenteToClient _apiClient;
         private readonly DispatcherTimer _sessionTimer;
         /// <summary>
-        /// The ping refreshes every 30 seconds while the page is loaded.
+        /// The ping and the subscription status refresh every 30 seconds while the page is loaded.
         /// </summary>
         private readonly DispatcherTimer _latencyTimer = new() { Interval = TimeSpan.FromSeconds(30) };
         private CancellationTokenSource _latencyCancel, _listLatencyCancel;
@@ -35,7 +35,7 @@ namespace PeldaRel.Views
             _sessionTimer = new DispatcherTimer();
             _sessionTimer.Interval = TimeSpan.FromSeconds(1);
             _sessionTimer.Tick += SessionTimer_Tick;
-            _latencyTimer.Tick += (_, _) => { _ = RefreshLatencyAsync(); };
+            _latencyTimer.Tick += (_, _) => { _ = RefreshLatencyAsync(); _ = CheckSubscriptionStatusAsync(); };
             // Opened can fire before Loaded or after Unloaded. The list is rebuilt only while the
             // page is live.
             ServerListFlyout.Opened += (_, _) => { if (_loaded) PopulateFlyoutServers(); };
@@ -197,6 +197,8 @@ namespace PeldaRel.Views
                     app.SaveSelectedServer(selected);
                     PopulateFlyoutServers();
                     UpdateVisualState(_vpnManager.State);
+                    // UpdateVisualState unlocks an idle button; the status check locks it again at once.
+                    if (_vpnManager.State == ConnectionState.Disconnected) _ = CheckSubscriptionStatusAsync();
 
                     // Если VPN был подключён или подключался, переподключить к новому серверу
                     if (_vpnManager.State == ConnectionState.Connected || _vpnManager.State == ConnectionState.Connecting)
