@@ -36,6 +36,8 @@ namespace PeldaRel
 
         [DllImport("user32.dll", EntryPoint = "LoadImageW", CharSet = CharSet.Unicode)]
         private static extern IntPtr LoadImage(IntPtr instance, string name, uint type, int width, int height, uint load);
+        [DllImport("user32.dll", EntryPoint = "ShowWindow")]
+        private static extern bool ShowWindow(IntPtr hwnd, int command);
 
         public MainWindow()
         {
@@ -59,12 +61,12 @@ namespace PeldaRel
             if (!_firstActivation) return;
             _firstActivation = false;
             if (OperatingSystem.IsWindows())
-                MainWindowActivation.Register(WinRT.Interop.WindowNative.GetWindowHandle(this));
+                MainWindowActivation.Register(Handle);
 
             var app = (App)Application.Current;
             if (!app.StartMinimized) return;
             if (_trayIcon != null && app.MinimizeToTray)
-                AppWindow.Hide();
+                HideToTray();
             else if (AppWindow.Presenter is OverlappedPresenter presenter)
                 presenter.Minimize();
         }
@@ -87,7 +89,7 @@ namespace PeldaRel
                 tray.MessageWindow.MouseEventReceived += (_, e) =>
                 {
                     if (e.MouseEvent == MouseEvent.IconLeftMouseUp)
-                        DispatcherQueue.TryEnqueue(() => { AppWindow.Show(); Activate(); });
+                        DispatcherQueue.TryEnqueue(() => MainWindowActivation.TryActivate(Environment.ProcessId));
                 };
                 tray.Create();
                 _trayIcon = tray;
@@ -104,11 +106,22 @@ namespace PeldaRel
             args.Cancel = true;
             if (_trayIcon != null && ((App)Application.Current).MinimizeToTray)
             {
-                sender.Hide();
+                HideToTray();
                 return;
             }
             await QuitAsync();
         }
+
+        /// <summary>
+        /// The window's Win32 handle under Uno's Win32 host (WindowNative.GetWindowHandle gives
+        /// Uno's window id there); zero elsewhere.
+        /// </summary>
+        private IntPtr Handle => (Uno.UI.Xaml.WindowHelper.GetNativeWindow(this) as Uno.UI.NativeElementHosting.Win32NativeWindow)?.Hwnd ?? IntPtr.Zero;
+
+        /// <summary>
+        /// Hidden through its handle (0 is SW_HIDE); the tray icon's click shows it again.
+        /// </summary>
+        private void HideToTray() => ShowWindow(Handle, 0);
 
         /// <summary>
         /// A live tunnel is taken down before the app exits, so no core outlives it.

@@ -294,7 +294,7 @@ namespace PeldaRel.Views
                 {
                     Directory.CreateDirectory(dataDir);
                 }
-                await Windows.System.Launcher.LaunchFolderPathAsync(dataDir);
+                await Windows.System.Launcher.LaunchUriAsync(new Uri(dataDir));
             }
             catch (Exception) { }
         }
