@@ -192,8 +192,10 @@ public sealed partial class LoginPage : Page
         TelegramOtpInput.IsEnabled = !loading;
         SubmitTelegramOtpBtn.IsEnabled = !loading;
         OpenTelegramBtn.IsEnabled = !loading;
-        TabLoginBtn.IsEnabled = !loading;
-        TabRegisterBtn.IsEnabled = !loading;
+        // Пока открыта панель Telegram, вкладки включает только CancelTelegramLogin.
+        bool tabs = !loading && TelegramPanel.Visibility != Visibility.Visible;
+        TabLoginBtn.IsEnabled = tabs;
+        TabRegisterBtn.IsEnabled = tabs;
     }
 
     private void ShowError(string message)

@@ -2,9 +2,9 @@
 // Arguments: --port N [--servers FILE, by default servers.txt beside it] [--admin NAME:PASSWORD]
 // [--update-version X.Y.Z --update-mandatory true --update-changelog TEXT --update-file PATH].
 // Emailed codes, the messenger bot's codes, reports and payments are printed to the console.
-// Stand-in-only calls (the test or the person trying the app plays the bot and the payment
-// provider): POST /stub/telegram/confirm {token,username}, POST /stub/payments/{id}/paid,
-// POST /stub/promo {code,amount}.
+// Stand-in-only calls: POST /stub/telegram/confirm {token,username} (the test or the person
+// trying the app plays the bot); POST /stub/payments/{id}/paid and POST /stub/promo {code,amount}
+// are for the tests alone (they play the payment provider; billing otherwise stays unpaid).
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
