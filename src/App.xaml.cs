@@ -72,12 +72,13 @@ namespace PeldaRel
 
                         var hwidPath = Path.Combine(appDir, "hwid.txt");
                         // The id is kept in a file so it stays the same across launches;
-                        // surrounding whitespace is trimmed so a hand-edited file still matches.
+                        // surrounding whitespace is trimmed so a hand-edited file still matches,
+                        // and an empty file gets a new id like a missing one.
                         if (File.Exists(hwidPath))
                         {
                             _hwid = File.ReadAllText(hwidPath).Trim();
                         }
-                        else
+                        if (string.IsNullOrEmpty(_hwid))
                         {
                             _hwid = Guid.NewGuid().ToString("D");
                             File.WriteAllText(hwidPath, _hwid);

@@ -218,7 +218,8 @@ public sealed class RouteDiagnosticService
             _split=split;_mode=mode;_apps=apps.Select(RouteCapture.ProcessName).Where(x=>x!="UNKNOWN").Take(65).ToArray();_dns=dns;_filter=filter;
             _protocol=protocol;_location=location;_hasSettings=true;_lookup=lookup;
             if(!Active)return;
-            Rotate();_capture?.Configure(Now,split,mode,_apps,dns,filter,protocol,location,lookup);Save();
+            // A capture that Rotate opens is configured there already.
+            var open=_capture;Rotate();if(_capture==open)_capture?.Configure(Now,split,mode,_apps,dns,filter,protocol,location,lookup);Save();
         }
     }
     public void Sample(JsonElement root)

@@ -520,8 +520,9 @@ namespace PeldaRel.Views
                     return;
                 }
 
-                // Settings are read after the lease wait, so changes made during the wait are
-                // used.
+                // Settings, and the server, are read after the lease wait, so changes made during
+                // the wait are used.
+                server = appHome.SelectedServer ?? server;
                 bool splitTunnelingEnabled = appHome.SplitTunnelingEnabled;
                 string splitTunnelingMode = appHome.SplitTunnelingMode;
                 var splitTunnelingApps = appHome.SplitTunnelingApps;

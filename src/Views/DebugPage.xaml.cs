@@ -26,6 +26,7 @@ namespace PeldaRel.Views
         private readonly ObservableCollection<ApiLogViewModel> _apiLogsList = new ObservableCollection<ApiLogViewModel>();
         private Process? _diagProcess;
         private System.Threading.CancellationTokenSource? _diagCts;
+        private readonly object _diagLogFileLock = new object();
 
         public DebugPage()
         {
@@ -378,7 +379,7 @@ namespace PeldaRel.Views
 
         /// <summary>
         /// May be called from process output threads. The UI update is queued onto the dispatcher,
-        /// while the file append runs on the caller's thread.
+        /// while the file append runs on the caller's thread, one thread at a time.
         /// </summary>
         private void AppendDiagLog(string text)
         {
@@ -393,7 +394,7 @@ namespace PeldaRel.Views
                 var filePath = GetDiagLogFilePath();
                 if (!string.IsNullOrEmpty(filePath))
                 {
-                    File.AppendAllText(filePath, logLine + Environment.NewLine);
+                    lock (_diagLogFileLock) File.AppendAllText(filePath, logLine + Environment.NewLine);
                 }
             }
             catch { }
@@ -410,22 +411,25 @@ namespace PeldaRel.Views
                     _diagCts = null;
                 }
 
-                // Kill(true) also ends child processes. _diagProcess is set to null even if the
-                // process already exited.
+                // Kill(true) also ends child processes. _diagProcess is disposed and set to null
+                // even if the process already exited.
                 if (_diagProcess != null && !_diagProcess.HasExited)
                 {
                     _diagProcess.Kill(true);
-                    _diagProcess.Dispose();
                 }
+                _diagProcess?.Dispose();
                 _diagProcess = null;
             }
             catch { }
         }
 
-        private async Task RunDiagnosticProcessWithRealtimeReadAsync(string exePath, string args, string workingDir, string? argsForLog = null)
+        /// <summary>
+        /// Returns false when the helper was not found, failed, or was stopped before it exited.
+        /// </summary>
+        private async Task<bool> RunDiagnosticProcessWithRealtimeReadAsync(string exePath, string args, string workingDir, string? argsForLog = null)
         {
             StopActiveDiagnostic();
-            _diagCts = new System.Threading.CancellationTokenSource();
+            var cts = _diagCts = new System.Threading.CancellationTokenSource();
             var token = _diagCts.Token;
 
             AppendDiagLog("=== ЗАПУСК ПРОЦЕССА: " + Path.GetFileName(exePath) + " ===");
@@ -437,7 +441,7 @@ namespace PeldaRel.Views
                 if (!File.Exists(exePath))
                 {
                     AppendDiagLog("[ОШИБКА] Файл " + exePath + " не найден!");
-                    return;
+                    return false;
                 }
 
                 var psi = new ProcessStartInfo
@@ -473,29 +477,32 @@ namespace PeldaRel.Views
                 {
                     AppendDiagLog($"Процесс завершился с кодом: {_diagProcess.ExitCode}");
                 }
+                return !token.IsCancellationRequested;
             }
             catch (OperationCanceledException)
             {
                 AppendDiagLog("Тестирование прервано пользователем.");
+                return false;
             }
             catch (Exception ex)
             {
                 AppendDiagLog("[ОШИБКА] Сбой при работе процесса: " + ex.Message);
+                return false;
             }
             finally
             {
                 // Runs on every exit path. A later run also calls this first, so only one helper
-                // runs at a time.
-                StopActiveDiagnostic();
+                // runs at a time; a run that a later one replaced leaves that run's helper alone.
+                if (_diagCts == cts) StopActiveDiagnostic();
             }
         }
 
-        private void RunDnsComparison(string host)
+        private async Task RunDnsComparisonAsync(string host)
         {
             AppendDiagLog("=== СРАВНЕНИЕ DNS РЕЗОЛВА ДЛЯ '" + host + "' ===");
             try
             {
-                var sysIps = Dns.GetHostAddresses(host);
+                var sysIps = await Dns.GetHostAddressesAsync(host);
                 AppendDiagLog("[Системный DNS] Адреса: " + string.Join(", ", sysIps.Select(a => a.ToString())));
                 if (sysIps.Any(a => a.ToString().StartsWith("198.18.") || a.ToString().StartsWith("198.19.")))
                 {
@@ -512,8 +519,7 @@ namespace PeldaRel.Views
             {
                 using var httpClient = new HttpClient();
                 httpClient.DefaultRequestHeaders.Add("accept", "application/dns-json");
-                // Blocks the UI thread until the DoH request finishes.
-                var respJson = httpClient.GetStringAsync("https://cloudflare-dns.com/dns-query?name=" + Uri.EscapeDataString(host) + "&type=A").GetAwaiter().GetResult();
+                var respJson = await httpClient.GetStringAsync("https://cloudflare-dns.com/dns-query?name=" + Uri.EscapeDataString(host) + "&type=A");
                 using var doc = JsonDocument.Parse(respJson);
                 var answers = new List<string>();
                 if (doc.RootElement.TryGetProperty("Answer", out var ans))
@@ -552,7 +558,7 @@ namespace PeldaRel.Views
                 return;
             }
 
-            RunDnsComparison(server.Host);
+            await RunDnsComparisonAsync(server.Host);
 
             AppendDiagLog("Декодирование и парсинг AmneziaWG конфигурации...");
             try
@@ -669,7 +675,7 @@ namespace PeldaRel.Views
                     {
                         using var dohClient = new HttpClient();
                         dohClient.DefaultRequestHeaders.Add("accept", "application/dns-json");
-                        var respJson = dohClient.GetStringAsync("https://cloudflare-dns.com/dns-query?name=" + Uri.EscapeDataString(resolvedAwgHost) + "&type=A").GetAwaiter().GetResult();
+                        var respJson = await dohClient.GetStringAsync("https://cloudflare-dns.com/dns-query?name=" + Uri.EscapeDataString(resolvedAwgHost) + "&type=A");
                         using var dohDoc = JsonDocument.Parse(respJson);
                         if (dohDoc.RootElement.TryGetProperty("Answer", out var ansArr))
                         {
@@ -750,7 +756,7 @@ namespace PeldaRel.Views
                 return;
             }
 
-            RunDnsComparison(server.Host);
+            await RunDnsComparisonAsync(server.Host);
 
             AppendDiagLog("Запуск настройки TrustTunnel...");
             try
@@ -766,7 +772,7 @@ namespace PeldaRel.Views
                 {
                     using var dohClient = new HttpClient();
                     dohClient.DefaultRequestHeaders.Add("accept", "application/dns-json");
-                    var respJson = dohClient.GetStringAsync("https://cloudflare-dns.com/dns-query?name=" + Uri.EscapeDataString(server.Host) + "&type=A").GetAwaiter().GetResult();
+                    var respJson = await dohClient.GetStringAsync("https://cloudflare-dns.com/dns-query?name=" + Uri.EscapeDataString(server.Host) + "&type=A");
                     using var dohDoc = JsonDocument.Parse(respJson);
                     if (dohDoc.RootElement.TryGetProperty("Answer", out var ansArr))
                     {
@@ -787,7 +793,8 @@ namespace PeldaRel.Views
                 // must keep the same shape so that the log matches what actually ran.
                 var ttArgs = $"-m non-interactive -a {QuoteArgument(resolvedHost + ":" + server.Port)} -n {QuoteArgument(server.Host)} -c {QuoteArgument(server.Uuid + ":" + server.Password)} --settings \"{tomlPath}\"";
                 var ttArgsForLog = $"-m non-interactive -a {QuoteArgument(resolvedHost + ":" + server.Port)} -n {QuoteArgument(server.Host)} -c {QuoteArgument(server.Uuid + ":***")} --settings \"{tomlPath}\"";
-                await RunDiagnosticProcessWithRealtimeReadAsync(ttConfigPath, ttArgs, coreDir, ttArgsForLog);
+                // A stopped, failed or replaced tt_config.exe run starts no client.
+                if (!await RunDiagnosticProcessWithRealtimeReadAsync(ttConfigPath, ttArgs, coreDir, ttArgsForLog)) return;
 
                 // tt_config.exe has to produce this TOML before it is patched. If it does not, the
                 // client is never started.
@@ -977,7 +984,7 @@ namespace PeldaRel.Views
                 }
 
                 // Dns comparison for this host
-                RunDnsComparison(endpointHost);
+                await RunDnsComparisonAsync(endpointHost);
 
                 // Resolve IP via DoH
                 string connectHost = endpointHost;
@@ -985,7 +992,7 @@ namespace PeldaRel.Views
                 {
                     using var httpClient = new HttpClient();
                     httpClient.DefaultRequestHeaders.Add("accept", "application/dns-json");
-                    var respJson = httpClient.GetStringAsync("https://cloudflare-dns.com/dns-query?name=" + Uri.EscapeDataString(endpointHost) + "&type=A").GetAwaiter().GetResult();
+                    var respJson = await httpClient.GetStringAsync("https://cloudflare-dns.com/dns-query?name=" + Uri.EscapeDataString(endpointHost) + "&type=A");
                     using var doc = JsonDocument.Parse(respJson);
                     if (doc.RootElement.TryGetProperty("Answer", out var ans))
                     {

@@ -384,7 +384,10 @@ public sealed partial class LoginPage : Page
                 // s after polling starts. Cancelling the token ends the wait with
                 // OperationCanceledException, which the catch below absorbs.
                 await System.Threading.Tasks.Task.Delay(2000, ct);
-                var status = await _apiClient.GetTelegramSessionStatusAsync(token);
+                TelegramSessionStatusResponse status;
+                // A failed check (network or server error) is tried again after the next wait.
+                try { status = await _apiClient.GetTelegramSessionStatusAsync(token); }
+                catch (Exception) { continue; }
                 // Any status other than "authorized" or "expired" keeps the loop running until
                 // cancellation.
                 if (status.Status == "authorized")

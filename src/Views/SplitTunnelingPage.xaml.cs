@@ -131,8 +131,10 @@ public sealed partial class SplitTunnelingPage : Page
             if (generation == _loadGeneration)
                 UpdateDisplayedApps();
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            if (generation == _loadGeneration)
+                ReloadStatusText.Text = "Не удалось загрузить список приложений: " + ex.Message;
         }
         finally
         {
@@ -281,6 +283,11 @@ public sealed partial class SplitTunnelingPage : Page
                     // Inserted at the top so the new entry is visible without scrolling.
                     _allApps.Insert(0, new AppInfoViewModel(dummyApp, true));
                 }
+                else
+                {
+                    // An existing row gets ticked, to stay in line with the saved list below.
+                    _allApps.First(a => a.AppInfo.ProcessName.Equals(processName, StringComparison.OrdinalIgnoreCase)).IsChecked = true;
+                }
 
                 if (!app.SplitTunnelingApps.Contains(processName, StringComparer.OrdinalIgnoreCase))
                 {
@@ -292,8 +299,9 @@ public sealed partial class SplitTunnelingPage : Page
                 TriggerVpnConfigReload();
             }
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            ReloadStatusText.Text = "Не удалось добавить приложение: " + ex.Message;
         }
     }
 
@@ -404,6 +412,7 @@ public sealed partial class SplitTunnelingPage : Page
                 if (manager.State != ConnectionState.Connected &&
                     manager.State != ConnectionState.Connecting)
                 {
+                    ReloadStatusText.Text = "";
                     return;
                 }
 

@@ -19,6 +19,7 @@ public sealed partial class SupportPage : Page
     private readonly FenteToClient _apiClient;
     private int _activeTicketId = 0;
     private string _activeTicketStatus = "OPEN";
+    private int _chatLoadGeneration;
     private readonly ObservableCollection<TicketViewModel> _ticketsList = new();
     private const string TicketsCacheFilename = "local_tickets.json";
 
@@ -181,10 +182,11 @@ public sealed partial class SupportPage : Page
                     Reason = selectedReason,
                     Device = deviceName
                 };
-                // The new ticket is appended to the cache so it has an offline copy. If the reload
-                // below succeeds, that reload overwrites the whole cache with the server list.
+                // The new ticket is appended to the cache so it has an offline copy, when the server
+                // gave it an id. If the reload below succeeds, that reload overwrites the whole
+                // cache with the server list.
                 var localList = LoadLocalTickets();
-                if (!localList.Any(t => t.Id == newId))
+                if (response.TicketId > 0 && !localList.Any(t => t.Id == newId))
                 {
                     localList.Add(newTicket);
                     SaveLocalTickets(localList);
@@ -242,10 +244,13 @@ public sealed partial class SupportPage : Page
 
     private async Task LoadChatMessagesAsync()
     {
+        // Only the latest load fills the chat, so the bubbles of two tickets never mix.
+        int generation = ++_chatLoadGeneration;
         MessagesContainer.Children.Clear();
         try
         {
             var details = await _apiClient.GetTicketDetailAsync(_activeTicketId);
+            if (generation != _chatLoadGeneration) return;
             foreach (var msg in details.Messages)
             {
                 var bubble = CreateMessageBubble(msg);
@@ -263,6 +268,7 @@ public sealed partial class SupportPage : Page
             // cache. It holds the ticket's last cached message, or a placeholder and the current
             // time if the ticket is not cached, plus a system notice.
             _ = debugEx;
+            if (generation != _chatLoadGeneration) return;
             // Если сервер вернул 500 на чтение истории, подгружаем из локального кэша
             var localList = LoadLocalTickets();
             var ticket = localList.FirstOrDefault(t => t.Id == _activeTicketId);
@@ -374,10 +380,23 @@ public sealed partial class SupportPage : Page
             {
                 await LoadChatMessagesAsync();
             }
+            else
+            {
+                throw new Exception("Сервер не принял ответ.");
+            }
         }
-        catch (Exception)
+        catch (Exception ex)
         {
-            // Тихо игнорируем отправку
+            // The unsent text goes back into the input, so the reply is not lost.
+            ReplyInputBox.Text = text;
+            ContentDialog errorDialog = new ContentDialog
+            {
+                Title = "Ошибка отправки",
+                Content = $"Не удалось отправить ответ: {ex.Message}",
+                CloseButtonText = "ОК",
+                XamlRoot = this.XamlRoot
+            };
+            await errorDialog.ShowAsync();
         }
     }
 

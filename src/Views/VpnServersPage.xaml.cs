@@ -76,20 +76,22 @@ public class VpnServerViewModel : INotifyPropertyChanged
         // Italian name that happens to contain a code like "de" or "us" still gets its own flag.
         if (LocationNames.CountryCode(name, "") == "it") return "🇮🇹";
         var n = name.ToLower();
+        // A two-letter code counts only as a whole word, so "sweden" does not match "de".
+        bool Code(string code) => System.Text.RegularExpressions.Regex.IsMatch(n, $@"\b{code}\b");
         // Checks run in order and the first match wins, so a name containing several codes gets
         // the earliest listed country.
-        if (n.Contains("германия") || n.Contains("germany") || n.Contains("de")) return "🇩🇪";
-        if (n.Contains("нидерланды") || n.Contains("netherlands") || n.Contains("nl")) return "🇳🇱";
-        if (n.Contains("финляндия") || n.Contains("finland") || n.Contains("fi")) return "🇫🇮";
-        if (n.Contains("россия") || n.Contains("russia") || n.Contains("ru")) return "🇷🇺";
-        if (n.Contains("сша") || n.Contains("usa") || n.Contains("us")) return "🇺🇸";
-        if (n.Contains("турция") || n.Contains("turkey") || n.Contains("tr")) return "🇹🇷";
-        if (n.Contains("казахстан") || n.Contains("kz")) return "🇰🇿";
-        if (n.Contains("франция") || n.Contains("france") || n.Contains("fr")) return "🇫🇷";
-        if (n.Contains("польша") || n.Contains("poland") || n.Contains("pl")) return "🇵🇱";
-        if (n.Contains("швеция") || n.Contains("sweden") || n.Contains("se")) return "🇸🇪";
-        if (n.Contains("япония") || n.Contains("japan") || n.Contains("jp")) return "🇯🇵";
-        if (n.Contains("чехия") || n.Contains("czech") || n.Contains("cz")) return "🇨🇿";
+        if (n.Contains("германия") || n.Contains("germany") || Code("de")) return "🇩🇪";
+        if (n.Contains("нидерланды") || n.Contains("netherlands") || Code("nl")) return "🇳🇱";
+        if (n.Contains("финляндия") || n.Contains("finland") || Code("fi")) return "🇫🇮";
+        if (n.Contains("россия") || n.Contains("russia") || Code("ru")) return "🇷🇺";
+        if (n.Contains("сша") || n.Contains("usa") || Code("us")) return "🇺🇸";
+        if (n.Contains("турция") || n.Contains("turkey") || Code("tr")) return "🇹🇷";
+        if (n.Contains("казахстан") || Code("kz")) return "🇰🇿";
+        if (n.Contains("франция") || n.Contains("france") || Code("fr")) return "🇫🇷";
+        if (n.Contains("польша") || n.Contains("poland") || Code("pl")) return "🇵🇱";
+        if (n.Contains("швеция") || n.Contains("sweden") || Code("se")) return "🇸🇪";
+        if (n.Contains("япония") || n.Contains("japan") || Code("jp")) return "🇯🇵";
+        if (n.Contains("чехия") || n.Contains("czech") || Code("cz")) return "🇨🇿";
         return "🌐";
     }
     private string GetCountryCode(string name)
