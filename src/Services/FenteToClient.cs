@@ -20,7 +20,7 @@ namespace PeldaRel.Services
         private static readonly JsonSerializerOptions _json = new() { PropertyNameCaseInsensitive = true };
 
         /// <summary>
-        /// Every request of every client, newest last; readers lock the list itself.
+        /// The last 500 requests of every client, newest last; readers lock the list itself.
         /// </summary>
         public static List<ApiLogEntry> ApiLogs { get; } = new();
         public static event EventHandler ApiLogsUpdated;

@@ -432,7 +432,7 @@ namespace PeldaRel.Views
 
         private string GetCountryCode(string name)
         {
-            // The empty string is the fallback passed when no code is known for the name.
+            // No host is passed, so only the name is matched; an unknown name gives "un".
             return LocationNames.CountryCode(name, "");
         }
 

@@ -255,7 +255,7 @@ public sealed partial class LoginPage : Page
             _tgPollCts?.Cancel();
             _tgPollCts = new System.Threading.CancellationTokenSource();
             // The returned task is discarded on purpose. The loop ends by itself on "authorized",
-            // "expired", cancellation or any exception.
+            // "expired" or cancellation; a failed status check is retried after the next wait.
             _ = PollTelegramSessionStatusAsync(_tgSessionToken, _tgPollCts.Token);
         }
         catch (Exception ex)

@@ -221,8 +221,7 @@ namespace PeldaRel.Views
 
         private void SettingsPage_Unloaded(object sender, RoutedEventArgs e)
         {
-            // Cancelling makes the running download end with OperationCanceledException. The
-            // finally block there disposes again, which is harmless for CancellationTokenSource.
+            // Cancelling makes the running download end with OperationCanceledException.
             _downloadCts?.Cancel();
             _downloadCts?.Dispose();
             // Set to null so the download's finally block does not act on a disposed source.

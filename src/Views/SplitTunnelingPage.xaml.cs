@@ -417,9 +417,9 @@ public sealed partial class SplitTunnelingPage : Page
                 }
 
                 await manager.DisconnectAsync();
-                // Re-read after disconnecting so that changes made during the disconnect trigger
-                // another pass, while changes made during ConnectAsync are caught by the loop
-                // condition.
+                // Re-read after disconnecting: changes made during the disconnect are in the settings
+                // ConnectAsync reads below, while changes made during ConnectAsync are caught by
+                // the loop condition.
                 lastAppliedRevision = _reloadRevision;
                 bool connected = await manager.ConnectAsync(
                     currentServer,

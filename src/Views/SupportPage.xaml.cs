@@ -269,7 +269,7 @@ public sealed partial class SupportPage : Page
             // time if the ticket is not cached, plus a system notice.
             _ = debugEx;
             if (generation != _chatLoadGeneration) return;
-            // Если сервер вернул 500 на чтение истории, подгружаем из локального кэша
+            // Если историю не удалось загрузить, подгружаем из локального кэша
             var localList = LoadLocalTickets();
             var ticket = localList.FirstOrDefault(t => t.Id == _activeTicketId);
             

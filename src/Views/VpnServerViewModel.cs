@@ -41,7 +41,7 @@ public class VpnServerViewModel : INotifyPropertyChanged
             // Every status code is negative, so all of them share the gray brush before the
             // millisecond thresholds are tested.
             if (_ping < 0) return new Microsoft.UI.Xaml.Media.SolidColorBrush(Windows.UI.Color.FromArgb(255, 134, 134, 139)); // Gray / Pending
-            // Thresholds: 120 ms is green, 250 ms orange, 350 ms and above red.
+            // Thresholds: below 200 ms is green, below 350 ms orange, 350 ms and above red.
             if (_ping < 200) return new Microsoft.UI.Xaml.Media.SolidColorBrush(Windows.UI.Color.FromArgb(255, 48, 209, 88)); // Green
             if (_ping < 350) return new Microsoft.UI.Xaml.Media.SolidColorBrush(Windows.UI.Color.FromArgb(255, 255, 149, 0)); // Orange
             return new Microsoft.UI.Xaml.Media.SolidColorBrush(Windows.UI.Color.FromArgb(255, 255, 69, 58)); // Red
