@@ -125,17 +125,17 @@ namespace PeldaRel.Services
             try
             {
                 if (string.IsNullOrEmpty(acceptedToken)) return;
-                var configuration = _accounts.Resolve(acceptedToken);
+                var knownAccount = _accounts.Resolve(acceptedToken);
                 // An account known locally is asked first whether an attempt is due.
-                if (configuration != null && !configuration.Queue.ShouldAttempt(configuration.Owner, refreshDisabled)) return;
-                acceptedOwner = configuration;
+                if (knownAccount != null && !knownAccount.Queue.ShouldAttempt(knownAccount.Owner, refreshDisabled)) return;
+                acceptedOwner = knownAccount;
                 var (statusCode, body) = await _client.DiagnosticRequestAsync(acceptedToken,
                     "/api/diagnostics/config", null);
                 if (_client.AccessToken != acceptedToken || statusCode != 200) return;
                 var config = System.Text.Json.JsonSerializer.Deserialize<DiagnosticConfig>(body);
                 if (config == null) return;
                 _client.RouteDiagnostics.Configure(acceptedToken, config);
-                if (!config.enabled) { configuration?.Queue.Configure(configuration.Owner, config); drained=true; return; }
+                if (!config.enabled) { knownAccount?.Queue.Configure(knownAccount.Owner, config); drained=true; return; }
                 // Links the token to the server's account key; a null result ends the flush.
                 acceptedOwner = _accounts.Confirm(acceptedToken, config.account_key);
                 if (acceptedOwner == null) return;
@@ -143,7 +143,7 @@ namespace PeldaRel.Services
                 var owner = acceptedOwner.Owner;
                 // A newly confirmed account only goes on when its own queue says an attempt is
                 // due; clearing acceptedOwner skips Finish.
-                if (configuration == null && !queue.ShouldAttempt(owner, refreshDisabled)) { acceptedOwner=null; return; }
+                if (knownAccount == null && !queue.ShouldAttempt(owner, refreshDisabled)) { acceptedOwner=null; return; }
                 if (!queue.Configure(owner, config)) { drained=true; return; }
                 if (_startedOwner != owner)
                 {

@@ -42,12 +42,12 @@ public sealed class DiagnosticQueue
         // If the file is missing, empty, over 128 KiB, unreadable or out of bounds, the queue
         // starts empty. The size limit matches the one enforced in Save.
         try{var info=new FileInfo(file);if(info.Length<1||info.Length>128*1024)return;
-            var z=JsonSerializer.Deserialize<DiagnosticQueueState>(File.ReadAllText(file));
-            var pendingBounded=z?.pending is not { } pending||pending.events.Count<=128;
-            if(z==null||!System.Text.RegularExpressions.Regex.IsMatch(z.owner,"^[0-9a-f]{64}$")||z.events.Count>256||!pendingBounded
-               ||!z.events.All(Valid)||!(z.pending?.events.All(Valid)??true)||z.failures is <0 or>8
-               ||z.enabledUntil>_now()+24*60*60||z.nextAttempt>_now()+Interval)return;
-            _state=z;
+            var loaded=JsonSerializer.Deserialize<DiagnosticQueueState>(File.ReadAllText(file));
+            var pendingBounded=loaded?.pending is not { } pending||pending.events.Count<=128;
+            if(loaded==null||!System.Text.RegularExpressions.Regex.IsMatch(loaded.owner,"^[0-9a-f]{64}$")||loaded.events.Count>256||!pendingBounded
+               ||!loaded.events.All(Valid)||!(loaded.pending?.events.All(Valid)??true)||loaded.failures is <0 or>8
+               ||loaded.enabledUntil>_now()+24*60*60||loaded.nextAttempt>_now()+Interval)return;
+            _state=loaded;
         }
         catch{}
     }

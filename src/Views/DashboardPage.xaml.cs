@@ -410,12 +410,12 @@ namespace PeldaRel.Views
                     break;
             }
 
-            var appHome = (App)Application.Current;
+            var app = (App)Application.Current;
             // When connected the flag shows the live server; otherwise it shows the selected one,
             // which can differ.
             var serverToShow = (state == ConnectionState.Connected)
                 ? _vpnManager.CurrentServer
-                : appHome.SelectedServer;
+                : app.SelectedServer;
 
             if (serverToShow != null)
             {
@@ -438,10 +438,10 @@ namespace PeldaRel.Views
 
         private async void VpnToggleButton_Click(object sender, RoutedEventArgs e)
         {
-            var appHome = (App)Application.Current;
+            var app = (App)Application.Current;
             // A manual press counts as this session's connect. A later status check then never
             // starts an automatic connection on top of the user's choice.
-            appHome.AutoConnectedThisSession = true;
+            app.AutoConnectedThisSession = true;
 
             // Если идёт попытка подключения, ожидающая аренду, отменяем её, не тогглим.
             if (_leaseConnectCancel != null)
@@ -456,7 +456,7 @@ namespace PeldaRel.Views
             {
                 // Connecting without a server is refused with a dialog. The state stays
                 // Disconnected.
-                if (appHome.SelectedServer == null)
+                if (app.SelectedServer == null)
                 {
                     var dialog = new ContentDialog
                     {
@@ -472,8 +472,8 @@ namespace PeldaRel.Views
                 // Подключаемся только со свежей арендой: пока она обновляется, повторное
                 // нажатие отменяет попытку, а при превышенном лимите устройств
                 // подключение прерывается и показывается причина.
-                var server = appHome.SelectedServer;
-                _apiClient.Diagnostics.RecordServer(DiagnosticCode.USER_CONNECT, appHome.SelectedServer);
+                var server = app.SelectedServer;
+                _apiClient.Diagnostics.RecordServer(DiagnosticCode.USER_CONNECT, app.SelectedServer);
                 using var attempt = new CancellationTokenSource();
                 // While this field is non-null, a press cancels the pending attempt and
                 // CheckSubscriptionStatusAsync leaves the button and title alone.
@@ -511,8 +511,8 @@ namespace PeldaRel.Views
                     return;
                 }
 
-                DeviceLimitAlertInfoBar.IsOpen = appHome.IsDeviceLimitExceeded;
-                if (appHome.IsDeviceLimitExceeded)
+                DeviceLimitAlertInfoBar.IsOpen = app.IsDeviceLimitExceeded;
+                if (app.IsDeviceLimitExceeded)
                 {
                     // Re-run the status check so the limit title and disabled button replace the
                     // Connecting visuals. The lease is refreshed again there.
@@ -522,11 +522,11 @@ namespace PeldaRel.Views
 
                 // Settings, and the server, are read after the lease wait, so changes made during
                 // the wait are used.
-                server = appHome.SelectedServer ?? server;
-                bool splitTunnelingEnabled = appHome.SplitTunnelingEnabled;
-                string splitTunnelingMode = appHome.SplitTunnelingMode;
-                var splitTunnelingApps = appHome.SplitTunnelingApps;
-                bool manageDnsSettings = appHome.ManageDnsSettings;
+                server = app.SelectedServer ?? server;
+                bool splitTunnelingEnabled = app.SplitTunnelingEnabled;
+                string splitTunnelingMode = app.SplitTunnelingMode;
+                var splitTunnelingApps = app.SplitTunnelingApps;
+                bool manageDnsSettings = app.ManageDnsSettings;
 
                 await _vpnManager.ConnectAsync(server, splitTunnelingEnabled, splitTunnelingMode, splitTunnelingApps, manageDnsSettings);
             }

@@ -601,7 +601,7 @@ namespace PeldaRel.Views
                 }
                 AppendDiagLog("Успешно распакован JSON-конфиг AmneziaWG.");
 
-                string privKey = "", pubIp = "", serverPub = "", presharedKey = "", endpointHost = "", jc = "", jmin = "", jmax = "", s1 = "", s2 = "", s3 = "", s4 = "", h1 = "", h2 = "", h3 = "", h4 = "", i1 = "";
+                string privKey = "", clientIp = "", serverPub = "", presharedKey = "", endpointHost = "", jc = "", jmin = "", jmax = "", s1 = "", s2 = "", s3 = "", s4 = "", h1 = "", h2 = "", h3 = "", h4 = "", i1 = "";
                 int endpointPort = 51820;
 
                 using var doc = JsonDocument.Parse(json);
@@ -611,7 +611,7 @@ namespace PeldaRel.Views
                 // missing key gives an empty string rather than null, so the config text below
                 // never shows "null".
                 privKey = (el.TryGetProperty("client_priv_key", out var pk1) ? pk1.GetString() : el.TryGetProperty("private_key", out var pk2) ? pk2.GetString() : "") ?? "";
-                pubIp = (el.TryGetProperty("client_ip", out var pubIpProp) ? pubIpProp.GetString() : el.TryGetProperty("address", out var ipProp) ? ipProp.GetString() : "") ?? "";
+                clientIp = (el.TryGetProperty("client_ip", out var clientIpProp) ? clientIpProp.GetString() : el.TryGetProperty("address", out var ipProp) ? ipProp.GetString() : "") ?? "";
                 serverPub = (el.TryGetProperty("server_pub_key", out var spk) ? spk.GetString() : el.TryGetProperty("public_key", out var spk2) ? spk2.GetString() : "") ?? "";
                 presharedKey = (el.TryGetProperty("psk_key", out var psk) ? psk.GetString() : el.TryGetProperty("preshared_key", out var psk2) ? psk2.GetString() : "") ?? "";
 
@@ -698,7 +698,7 @@ namespace PeldaRel.Views
                 var confSb = new System.Text.StringBuilder();
                 confSb.AppendLine("[Interface]");
                 confSb.AppendLine($"PrivateKey = {privKey}");
-                confSb.AppendLine($"Address = {(pubIp.Contains("/") ? pubIp : pubIp + "/32")}");
+                confSb.AppendLine($"Address = {(clientIp.Contains("/") ? clientIp : clientIp + "/32")}");
                 if (!string.IsNullOrEmpty(jc)) confSb.AppendLine($"Jc = {jc}");
                 if (!string.IsNullOrEmpty(jmin)) confSb.AppendLine($"Jmin = {jmin}");
                 if (!string.IsNullOrEmpty(jmax)) confSb.AppendLine($"Jmax = {jmax}");
@@ -804,10 +804,10 @@ namespace PeldaRel.Views
                     // Everything from "[listener.tun]" to the end of the file is dropped, then a
                     // SOCKS listener on 29811 is appended. This assumes the TUN listener section
                     // is last in the file.
-                    int tunHttpIndex = tomlLines.FindIndex(l => l.Trim().Equals("[listener.tun]", StringComparison.OrdinalIgnoreCase));
-                    if (tunHttpIndex != -1)
+                    int tunListenerIndex = tomlLines.FindIndex(l => l.Trim().Equals("[listener.tun]", StringComparison.OrdinalIgnoreCase));
+                    if (tunListenerIndex != -1)
                     {
-                        tomlLines.RemoveRange(tunHttpIndex, tomlLines.Count - tunHttpIndex);
+                        tomlLines.RemoveRange(tunListenerIndex, tomlLines.Count - tunListenerIndex);
                     }
                     tomlLines.Add("[listener.socks]");
                     tomlLines.Add("address = \"127.0.0.1:29811\"");

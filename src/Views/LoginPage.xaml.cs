@@ -193,9 +193,9 @@ public sealed partial class LoginPage : Page
         SubmitTelegramOtpBtn.IsEnabled = !loading;
         OpenTelegramBtn.IsEnabled = !loading;
         // Пока открыта панель Telegram, вкладки включает только CancelTelegramLogin.
-        bool tabs = !loading && TelegramPanel.Visibility != Visibility.Visible;
-        TabLoginBtn.IsEnabled = tabs;
-        TabRegisterBtn.IsEnabled = tabs;
+        bool tabsEnabled = !loading && TelegramPanel.Visibility != Visibility.Visible;
+        TabLoginBtn.IsEnabled = tabsEnabled;
+        TabRegisterBtn.IsEnabled = tabsEnabled;
     }
 
     private void ShowError(string message)

@@ -321,11 +321,11 @@ namespace PeldaRel.Views
                     // The one-second pause separates the disconnect from the reconnect before the
                     // new connection starts.
                     await Task.Delay(1000);
-                    bool st = app.SplitTunnelingEnabled;
-                    string stm = app.SplitTunnelingMode;
-                    var stapps = app.SplitTunnelingApps;
-                    var manageDns = app.ManageDnsSettings;
-                    await VpnManager.Instance.ConnectAsync(server, st, stm, stapps, manageDns);
+                    bool splitTunnelingEnabled = app.SplitTunnelingEnabled;
+                    string splitTunnelingMode = app.SplitTunnelingMode;
+                    var splitTunnelingApps = app.SplitTunnelingApps;
+                    var manageDnsSettings = app.ManageDnsSettings;
+                    await VpnManager.Instance.ConnectAsync(server, splitTunnelingEnabled, splitTunnelingMode, splitTunnelingApps, manageDnsSettings);
                 }
             }
         }

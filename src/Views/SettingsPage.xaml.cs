@@ -234,7 +234,7 @@ namespace PeldaRel.Views
             if (_loadingSettings || AutostartToggle == null) return;
 
             bool enable = AutostartToggle.IsOn;
-            // The setting is saved before the scheduler call. A failure in SetRegistryAutostart is
+            // The setting is saved before the scheduler call. A failure in SetAutostartTask is
             // swallowed and leaves the saved value as it is.
             _app.AutostartEnabled = enable;
             _app.SaveSettings();
@@ -245,7 +245,7 @@ namespace PeldaRel.Views
             try
             {
                 // Run on the thread pool so the process wait does not freeze the UI thread.
-                await System.Threading.Tasks.Task.Run(() => SetRegistryAutostart(enable));
+                await System.Threading.Tasks.Task.Run(() => SetAutostartTask(enable));
             }
             finally
             {
@@ -454,7 +454,7 @@ namespace PeldaRel.Views
         }
 
 
-        private static void SetRegistryAutostart(bool enable)
+        private static void SetAutostartTask(bool enable)
         {
             try
             {

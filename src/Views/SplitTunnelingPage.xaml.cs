@@ -114,7 +114,7 @@ public sealed partial class SplitTunnelingPage : Page
                     var iconBytes = await Task.Run(() => AppScanner.ExtractIconBytes(savedProcess, out w, out h));
                     if (generation != _loadGeneration) return;
                     
-                    var dummyApp = new AppInfo
+                    var customApp = new AppInfo
                     {
                         Name = Path.GetFileNameWithoutExtension(savedProcess),
                         ProcessName = savedProcess,
@@ -124,7 +124,7 @@ public sealed partial class SplitTunnelingPage : Page
                         IconWidth = w,
                         IconHeight = h
                     };
-                    _allApps.Add(new AppInfoViewModel(dummyApp, true));
+                    _allApps.Add(new AppInfoViewModel(customApp, true));
                 }
             }
 
@@ -270,7 +270,7 @@ public sealed partial class SplitTunnelingPage : Page
 
                     var iconBytes = await Task.Run(() => AppScanner.ExtractIconBytes(executablePath, out w, out h));
 
-                    var dummyApp = new AppInfo
+                    var customApp = new AppInfo
                     {
                         Name = name,
                         ProcessName = processName,
@@ -281,7 +281,7 @@ public sealed partial class SplitTunnelingPage : Page
                         IconHeight = h
                     };
                     // Inserted at the top so the new entry is visible without scrolling.
-                    _allApps.Insert(0, new AppInfoViewModel(dummyApp, true));
+                    _allApps.Insert(0, new AppInfoViewModel(customApp, true));
                 }
                 else
                 {
@@ -343,7 +343,7 @@ public sealed partial class SplitTunnelingPage : Page
             int w = 0, h = 0;
             var iconBytes = AppScanner.ExtractIconBytes("", out w, out h);
 
-            var dummyApp = new AppInfo
+            var customApp = new AppInfo
             {
                 Name = Path.GetFileNameWithoutExtension(processName),
                 ProcessName = processName,
@@ -353,7 +353,7 @@ public sealed partial class SplitTunnelingPage : Page
                 IconWidth = w,
                 IconHeight = h
             };
-            _allApps.Insert(0, new AppInfoViewModel(dummyApp, true));
+            _allApps.Insert(0, new AppInfoViewModel(customApp, true));
         }
         else
         {

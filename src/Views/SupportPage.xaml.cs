@@ -302,18 +302,18 @@ public sealed partial class SupportPage : Page
         container.HorizontalAlignment = msg.IsAdmin ? Microsoft.UI.Xaml.HorizontalAlignment.Left : Microsoft.UI.Xaml.HorizontalAlignment.Right;
         container.Margin = new Microsoft.UI.Xaml.Thickness(0, 4, 0, 4);
 
-        var bg = msg.IsAdmin
+        var backgroundColor = msg.IsAdmin
             ? Windows.UI.Color.FromArgb(0x11, 0xFF, 0xFF, 0xFF)
             : Windows.UI.Color.FromArgb(0x22, 0x0A, 0x84, 0xFF);
 
-        var borderBrush = msg.IsAdmin
+        var borderColor = msg.IsAdmin
             ? Windows.UI.Color.FromArgb(0x15, 0xFF, 0xFF, 0xFF)
             : Windows.UI.Color.FromArgb(0x20, 0x0A, 0x84, 0xFF);
 
         var bubble = new Border
         {
-            Background = new SolidColorBrush(bg),
-            BorderBrush = new SolidColorBrush(borderBrush),
+            Background = new SolidColorBrush(backgroundColor),
+            BorderBrush = new SolidColorBrush(borderColor),
             BorderThickness = new Microsoft.UI.Xaml.Thickness(1),
             CornerRadius = msg.IsAdmin
                 ? new Microsoft.UI.Xaml.CornerRadius(12, 12, 12, 0)
