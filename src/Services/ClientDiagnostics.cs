@@ -156,7 +156,7 @@ namespace PeldaRel.Services
                 // At most 4 batches per flush; any leftover waits for the next one.
                 for (int batch = 0; batch < 4; batch++)
                 {
-                    var report = queue.Batch(owner, "1.3.22", Environment.OSVersion.Version.Major);
+                    var report = queue.Batch(owner, UpdateService.CurrentVersion, Environment.OSVersion.Version.Major);
                     if (report == null) break;
                     (statusCode, body) = await _client.DiagnosticRequestAsync(acceptedToken,
                         "/api/diagnostics/reports", System.Text.Json.JsonSerializer.Serialize(report));

@@ -184,7 +184,7 @@ public sealed class RouteDiagnosticService
         if(_owner.Length==0)return;
         try
         {
-            _state.current=_capture?.Finish("1.3.22",Now);
+            _state.current=_capture?.Finish(UpdateService.CurrentVersion,Now);
             var json=JsonSerializer.SerializeToUtf8Bytes(_state);if(json.Length>1_500_000){Status="Очередь диагностики заполнена.";return;}
             // Writes to a temporary file and then replaces the real one, so a crash mid-write
             // leaves the previous queue intact.
@@ -197,13 +197,13 @@ public sealed class RouteDiagnosticService
     {
         // A capture is sealed on disconnect, before each send, or once 900 seconds have passed
         // since it started.
-        if(_capture!=null&&(seal||Now>=_capture.Finish("1.3.22",Now).started_at+900))
+        if(_capture!=null&&(seal||Now>=_capture.Finish(UpdateService.CurrentVersion,Now).started_at+900))
         {
             // With four reports pending, the open capture is kept and flagged truncated instead of
             // being queued.
             if(_state.pending.Count>=4){_capture.MarkTruncated();Status="Очередь заполнена; новые снимки не собираются до отправки.";return;}
             // A capture that never received settings is discarded instead of queued.
-            var r=_capture.Finish("1.3.22",Now);if(r.settings.Length>0)_state.pending.Add(r);_capture=null;
+            var r=_capture.Finish(UpdateService.CurrentVersion,Now);if(r.settings.Length>0)_state.pending.Add(r);_capture=null;
         }
         if(_capture==null&&_state.pending.Count<4&&Active&&_hasSettings)
         {

@@ -607,8 +607,7 @@ namespace PeldaRel.Services
             else if (prefix == 0x40)
             {
                 if (pos >= data.Length) return 0;
-                int val = ((first & 0x3F) << 8) | data[pos++];
-                return val;
+                return ((first & 0x3F) << 8) | data[pos++];
             }
             else if (prefix == 0x80)
             {

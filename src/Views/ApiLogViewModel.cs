@@ -19,8 +19,7 @@ namespace PeldaRel.Views
                 try {
                     // Relative or malformed URLs make the Uri constructor throw; the raw URL is
                     // then shown unchanged instead of failing the binding.
-                    var u = new Uri(Entry.Url);
-                    return u.PathAndQuery;
+                    return new Uri(Entry.Url).PathAndQuery;
                 } catch {
                     return Entry.Url;
                 }

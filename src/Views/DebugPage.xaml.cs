@@ -722,7 +722,7 @@ namespace PeldaRel.Views
                 confSb.AppendLine("PersistentKeepalive = 25");
                 confSb.AppendLine();
                 confSb.AppendLine("[Socks5]");
-                confSb.AppendLine("BindAddress = 127.0.0.1:29812");
+                confSb.AppendLine($"BindAddress = 127.0.0.1:{VpnManager.AmneziaWgPort}");
 
                 File.WriteAllText(Path.Combine(coreDir, "wireproxy_test.conf"), confSb.ToString());
                 AppendDiagLog("Сгенерирован тестовый wireproxy_test.conf.");
@@ -810,7 +810,7 @@ namespace PeldaRel.Views
                         tomlLines.RemoveRange(tunListenerIndex, tomlLines.Count - tunListenerIndex);
                     }
                     tomlLines.Add("[listener.socks]");
-                    tomlLines.Add("address = \"127.0.0.1:29811\"");
+                    tomlLines.Add($"address = \"127.0.0.1:{VpnManager.TrustTunnelPort}\"");
 
                     // Rewrites whole lines by key prefix. A matching key in any section is
                     // replaced, and "certificate" lines stay unchanged when the link has no
@@ -1078,7 +1078,7 @@ namespace PeldaRel.Views
 
                 sb.AppendLine();
                 sb.AppendLine("[Socks5]");
-                sb.AppendLine("BindAddress = 127.0.0.1:29812");
+                sb.AppendLine($"BindAddress = 127.0.0.1:{VpnManager.AmneziaWgPort}");
 
                 var coreDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "FenteTo", "Core");
                 AddFirewallRules(coreDir);

@@ -138,7 +138,7 @@ namespace PeldaRel.Views
             OsText.Text = Environment.OSVersion.VersionString + " (" + (Environment.Is64BitOperatingSystem ? "64-bit" : "32-bit") + ")";
             
             // Версия клиента
-            AppVersionText.Text = "FenteTo Client v1.3.22 (Unpackaged - x64)";
+            AppVersionText.Text = $"FenteTo Client v{UpdateService.CurrentVersion} (Unpackaged - x64)";
 
             // Динамическая подгрузка лимитов устройств
             _ = LoadUserProfileAsync();
@@ -185,7 +185,7 @@ namespace PeldaRel.Views
             SettingsResetDevicesButton.IsEnabled = false;
             try
             {
-                var resp = await _app.ApiClient.ResetDevicesAsync();
+                await _app.ApiClient.ResetDevicesAsync();
                 // After the reset the lease is refreshed, so this device registers again before
                 // the counts are reloaded.
                 await _app.ApiClient.VerifyAndRefreshLeaseAsync();
@@ -360,7 +360,7 @@ namespace PeldaRel.Views
                     // Clearing the pending update turns the button back into a check.
                     _pendingUpdate = null;
                     UpdateStatusTitle.Text = "Установлена последняя версия";
-                    UpdateStatusDesc.Text = "FenteTo Client v1.3.22 не требует обновления.";
+                    UpdateStatusDesc.Text = $"FenteTo Client v{UpdateService.CurrentVersion} не требует обновления.";
                     CheckUpdatesButton.Content = "Проверить";
                 }
             }

@@ -436,9 +436,8 @@ public sealed partial class SplitTunnelingPage : Page
             } while (lastAppliedRevision != _reloadRevision);
             ReloadStatusText.Text = "";
         }
-        catch (Exception ex)
+        catch (Exception)
         {
-            _ = ex;
             ReloadStatusText.Text = "Не удалось переподключить VPN. Настройки сохранены; попробуйте подключиться снова.";
             app.ApiClient.Diagnostics.RecordServer(DiagnosticCode.VPN_ERROR, currentServer);
             // After a failed reconnect the connection is torn down rather than left half

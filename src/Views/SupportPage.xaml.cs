@@ -253,8 +253,7 @@ public sealed partial class SupportPage : Page
             if (generation != _chatLoadGeneration) return;
             foreach (var msg in details.Messages)
             {
-                var bubble = CreateMessageBubble(msg);
-                MessagesContainer.Children.Add(bubble);
+                MessagesContainer.Children.Add(CreateMessageBubble(msg));
             }
             
             // The short delay lets layout measure the new bubbles so ScrollableHeight covers them
@@ -262,12 +261,11 @@ public sealed partial class SupportPage : Page
             await Task.Delay(100);
             ChatScrollViewer.ChangeView(null, ChatScrollViewer.ScrollableHeight, null);
         }
-        catch (Exception debugEx)
+        catch (Exception)
         {
             // Any failure while loading the history falls back to a two-bubble view built from the
             // cache. It holds the ticket's last cached message, or a placeholder and the current
             // time if the ticket is not cached, plus a system notice.
-            _ = debugEx;
             if (generation != _chatLoadGeneration) return;
             // Если историю не удалось загрузить, подгружаем из локального кэша
             var localList = LoadLocalTickets();
@@ -279,8 +277,7 @@ public sealed partial class SupportPage : Page
                 IsAdmin = false,
                 CreatedAt = ticket?.CreatedAt ?? DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss")
             };
-            var bubbleUser = CreateMessageBubble(msgUser);
-            MessagesContainer.Children.Add(bubbleUser);
+            MessagesContainer.Children.Add(CreateMessageBubble(msgUser));
             
             var msgAdmin = new TicketMessage
             {
